@@ -1,0 +1,84 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.IsolatedStorage;
+using System.Threading;
+using System.Windows;
+using System.Windows.Controls;
+using WindowsPhone;
+using Xunit;
+
+namespace R1ng3d.Tests
+{
+    /// <summary>
+    /// Starts the app on the phone stand-in as the phone does and drives it with touches, reading
+    /// the page and what the phone prints.
+    /// </summary>
+    public class JobTests
+    {
+        static readonly StringWriter phone = new StringWriter();
+
+        static JobTests()
+        {
+            Console.SetOut(phone);
+        }
+
+        /// <summary>
+        /// Empties the app's isolated storage, puts the given files in it and starts the app.
+        /// </summary>
+        static void Start(params string[] files)
+        {
+            using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+            {
+                foreach (string name in store.GetFileNames())
+                    store.DeleteFile(name);
+                foreach (string name in files)
+                    using (var file = store.CreateFile(name))
+                        file.WriteByte(1);
+            }
+            Emulator.Start(() => new App());
+            WaitFor(() => { phone.GetStringBuilder().Clear(); return true; });
+        }
+
+        static FrameworkElement Page
+        {
+            get { return (FrameworkElement)((App)Application.Current).RootFrame.Content; }
+        }
+
+        static bool Listed(string name)
+        {
+            return ((ListBox)Page.FindName("lstisostore")).ItemContainerGenerator.ContainerFromItem(name) != null;
+        }
+
+        /// <summary>
+        /// Waits, for at most 30 seconds, until the condition holds on the UI thread.
+        /// </summary>
+        static void WaitFor(Func<bool> condition)
+        {
+            var watch = Stopwatch.StartNew();
+            while (true)
+            {
+                bool done = false;
+                using (var checkedOnUI = new ManualResetEventSlim())
+                {
+                    Deployment.Current.Dispatcher.BeginInvoke(() => { done = condition(); checkedOnUI.Set(); });
+                    checkedOnUI.Wait();
+                }
+                if (done)
+                    return;
+                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(30), "timed out");
+                Thread.Sleep(50);
+            }
+        }
+
+        [Fact]
+        public void StartShowsMainPageListingTheStoredFiles()
+        {
+            Start("stored.mp3");
+            var app = (App)Application.Current;
+            Assert.IsType<MainPage>(app.RootFrame.Content);
+            Assert.Same(app.RootFrame, app.RootVisual);
+            WaitFor(() => Listed("stored.mp3"));
+        }
+    }
+}

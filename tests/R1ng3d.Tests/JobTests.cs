@@ -2,17 +2,20 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.IsolatedStorage;
+using System.Linq;
+using System.Net;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
+using Microsoft.Extensions.Hosting;
 using WindowsPhone;
 using Xunit;
 
 namespace R1ng3d.Tests
 {
     /// <summary>
-    /// Starts the app on the phone stand-in as the phone does and drives it with touches, reading
-    /// the page and what the phone prints.
+    /// Starts the catalogue stand-in, then the app on the phone stand-in as the phone does, and
+    /// drives it with touches, reading the page and what the phone prints.
     /// </summary>
     public class JobTests
     {
@@ -20,6 +23,9 @@ namespace R1ng3d.Tests
 
         static JobTests()
         {
+            var catalogue = Catalogue.Site.Build(new[] { "--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default", "Warning" });
+            catalogue.Start();
+            WebRequest.DefaultWebProxy = new WebProxy(catalogue.Urls.First());
             Console.SetOut(phone);
         }
 
@@ -48,6 +54,18 @@ namespace R1ng3d.Tests
         static bool Listed(string name)
         {
             return ((ListBox)Page.FindName("lstisostore")).ItemContainerGenerator.ContainerFromItem(name) != null;
+        }
+
+        static ProgressBar Loading
+        {
+            get { return (ProgressBar)Page.FindName("progLoading"); }
+        }
+
+        static void Search(string text)
+        {
+            Emulator.Touch("type txtSearch " + text);
+            Emulator.Touch("tap btnSearch");
+            WaitFor(() => !Loading.IsIndeterminate);
         }
 
         /// <summary>
@@ -79,6 +97,21 @@ namespace R1ng3d.Tests
             Assert.IsType<MainPage>(app.RootFrame.Content);
             Assert.Same(app.RootFrame, app.RootVisual);
             WaitFor(() => Listed("stored.mp3"));
+        }
+
+        [Fact]
+        public void SearchListsEachHitOrSaysThereIsNone()
+        {
+            Start();
+            Search("bells");
+            Emulator.Touch("show");
+            foreach (string text in new[] { "Morning Bells", "The Chimes", "Evening Bells", "Harbour Lights" })
+                Assert.Contains("TextBlock: " + text, phone.ToString());
+            Assert.DoesNotContain("Desert Wind", phone.ToString());
+
+            Search("no such tone");
+            Assert.Contains("MessageBox: : Search returned no results", phone.ToString());
+            Assert.Empty(((ListBox)Page.FindName("MainListBox")).ItemsSource.Cast<object>());
         }
     }
 }

@@ -1,0 +1,1 @@
+Catalogue.Site.Build(args).Run();

@@ -8,6 +8,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Xna.Framework.Media;
 using WindowsPhone;
 using Xunit;
 
@@ -112,6 +113,25 @@ namespace R1ng3d.Tests
             Search("no such tone");
             Assert.Contains("MessageBox: : Search returned no results", phone.ToString());
             Assert.Empty(((ListBox)Page.FindName("MainListBox")).ItemsSource.Cast<object>());
+        }
+    
+        [Fact]
+        public void PlayPreviewsTheToneAndATapWhilePlayingStopsIt()
+        {
+            Start();
+            Search("bells");
+            Emulator.Touch("tap MainListBox 1");
+            WaitFor(() => phone.ToString().Contains("MediaPlayer: playing http://audiko.net/tones/102/preview/mp3/evening-bells.mp3?type=mp3"));
+            Assert.Equal(MediaState.Playing, MediaPlayer.State);
+            Emulator.Touch("show");
+            Assert.Contains("Image /appbar.stop.png", phone.ToString());
+
+            phone.GetStringBuilder().Clear();
+            Emulator.Touch("tap MainListBox 1");
+            WaitFor(() => phone.ToString().Contains("MediaPlayer: stopped"));
+            Assert.Equal(MediaState.Stopped, MediaPlayer.State);
+            Emulator.Touch("show");
+            Assert.DoesNotContain("appbar.stop.png", phone.ToString());
         }
     }
 }

@@ -7,6 +7,7 @@ using System.Net;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
+using Common.ValueConverters;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Xna.Framework.Media;
 using WindowsPhone;
@@ -132,6 +133,54 @@ namespace R1ng3d.Tests
             Assert.Equal(MediaState.Stopped, MediaPlayer.State);
             Emulator.Touch("show");
             Assert.DoesNotContain("appbar.stop.png", phone.ToString());
+        }
+    
+        [Fact]
+        public void SelectingAHitDownloadsItOnceAndOffersItAsRingtone()
+        {
+            Start();
+            Search("bells");
+            Emulator.Touch("select MainListBox 0");
+            WaitFor(() => phone.ToString().Contains("SaveRingtoneTask: morning-bells.mp3 from isostore:/morning-bells.mp3"));
+            Assert.Contains("MessageBox: : Download of morning-bells.mp3 complete", phone.ToString());
+            WaitFor(() => Listed("morning-bells.mp3"));
+            using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+            using (var stored = new MemoryStream())
+            {
+                using (Stream file = store.OpenFile("morning-bells.mp3", FileMode.Open))
+                    file.CopyTo(stored);
+                Assert.Equal(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "tones", "morning-bells.mp3")), stored.ToArray());
+            }
+
+            Emulator.Touch("select MainListBox 1");
+            WaitFor(() => Listed("evening-bells.mp3") && Listed("morning-bells.mp3"));
+            Emulator.Touch("show");
+            Assert.Contains("ProgressBar: 100", phone.ToString());
+
+            phone.GetStringBuilder().Clear();
+            Emulator.Touch("select MainListBox 0");
+            WaitFor(() => phone.ToString().Contains("SaveRingtoneTask: morning-bells.mp3 from isostore:/morning-bells.mp3"));
+            Assert.DoesNotContain("Download of", phone.ToString());
+        }
+
+        [Fact]
+        public void TappingAStoredFileOffersItAsRingtone()
+        {
+            Start("stored.mp3");
+            WaitFor(() => Listed("stored.mp3"));
+            Emulator.Touch("select lstisostore 0");
+            Assert.Contains("SaveRingtoneTask: stored.mp3 from isostore:/stored.mp3", phone.ToString());
+        }
+
+        [Fact]
+        public void VisibilityConverterShowsTrueHidesFalseInvertsWithAParameterAndTakesOnlyBools()
+        {
+            var converter = new VisibilityConverter();
+            Assert.Equal(Visibility.Visible, converter.Convert(true, typeof(Visibility), null, null));
+            Assert.Equal(Visibility.Collapsed, converter.Convert(false, typeof(Visibility), null, null));
+            Assert.Equal(Visibility.Collapsed, converter.Convert(true, typeof(Visibility), "invert", null));
+            Assert.Equal(Visibility.Visible, converter.Convert(false, typeof(Visibility), "invert", null));
+            Assert.Throws<ArgumentException>(() => converter.Convert("true", typeof(Visibility), null, null));
         }
     }
 }

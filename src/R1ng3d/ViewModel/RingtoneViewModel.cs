@@ -45,10 +45,9 @@ namespace R1ng3d.ViewModel
 
             dispatcher.BeginInvoke(() =>
             {
-                // Swapping in a new collection drops any binding made to the old instance, as the
-                // setter raises no change notification.
+                // Refills the same collection, so the list bound to it keeps showing it.
                 if (isoStore.Count > 0)
-                    isoStore = new ObservableCollection<string>();
+                    isoStore.Clear();
 
                 using (IsolatedStorageFile isf = IsolatedStorageFile.GetUserStoreForApplication())
                 {

@@ -58,6 +58,12 @@ namespace R1ng3d.Tests
             return ((ListBox)Page.FindName("lstisostore")).ItemContainerGenerator.ContainerFromItem(name) != null;
         }
 
+        static bool Stored(string name)
+        {
+            using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+                return store.FileExists(name);
+        }
+
         static ProgressBar Loading
         {
             get { return (ProgressBar)Page.FindName("progLoading"); }
@@ -170,6 +176,20 @@ namespace R1ng3d.Tests
             WaitFor(() => Listed("stored.mp3"));
             Emulator.Touch("select lstisostore 0");
             Assert.Contains("SaveRingtoneTask: stored.mp3 from isostore:/stored.mp3", phone.ToString());
+        }
+
+        [Fact]
+        public void DeleteRemovesTheFileOnlyWhenConfirmed()
+        {
+            Start("stored.mp3");
+            WaitFor(() => Listed("stored.mp3"));
+            Console.SetIn(new StringReader("cancel\nok\n"));
+            Emulator.Touch("hold lstisostore 0 delete");
+            Assert.Contains("MessageBox: Delete: Do you wish to delete stored.mp3?", phone.ToString());
+            WaitFor(() => Listed("stored.mp3") && Stored("stored.mp3"));
+
+            Emulator.Touch("hold lstisostore 0 delete");
+            WaitFor(() => !Listed("stored.mp3") && !Stored("stored.mp3"));
         }
 
         [Fact]

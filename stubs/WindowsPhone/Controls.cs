@@ -215,7 +215,7 @@ namespace Microsoft.Phone.Controls
                     throw;
                 return false;
             }
-            Navigated?.Invoke(this, new NavigationEventArgs(Content, source));
+            Navigated?.Invoke(this, new NavigationEventArgs());
             return true;
         }
     }

@@ -60,7 +60,7 @@ namespace Microsoft.Xna.Framework
 
 namespace Microsoft.Xna.Framework.Media
 {
-    public enum MediaState { Stopped, Playing, Paused }
+    public enum MediaState { Stopped, Playing }
 
     public class Song
     {

@@ -15,7 +15,7 @@ namespace System.Windows
 
     public enum MessageBoxButton { OK, OKCancel }
 
-    public enum MessageBoxResult { None, OK, Cancel }
+    public enum MessageBoxResult { OK, Cancel }
 
     public class RoutedEventArgs : EventArgs { }
 
@@ -245,12 +245,7 @@ namespace System.Windows.Media.Imaging
 
 namespace System.Windows.Navigation
 {
-    public class NavigationEventArgs : EventArgs
-    {
-        public NavigationEventArgs(object content, Uri uri) { Content = content; Uri = uri; }
-        public object Content { get; private set; }
-        public Uri Uri { get; private set; }
-    }
+    public class NavigationEventArgs : EventArgs { }
 
     public class NavigationFailedEventArgs : EventArgs
     {

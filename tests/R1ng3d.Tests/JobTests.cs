@@ -121,7 +121,7 @@ namespace R1ng3d.Tests
             Assert.Contains("MessageBox: : Search returned no results", phone.ToString());
             Assert.Empty(((ListBox)Page.FindName("MainListBox")).ItemsSource.Cast<object>());
         }
-    
+
         [Fact]
         public void PlayPreviewsTheToneAndATapWhilePlayingStopsIt()
         {
@@ -140,7 +140,7 @@ namespace R1ng3d.Tests
             Emulator.Touch("show");
             Assert.DoesNotContain("appbar.stop.png", phone.ToString());
         }
-    
+
         [Fact]
         public void SelectingAHitDownloadsItOnceAndOffersItAsRingtone()
         {

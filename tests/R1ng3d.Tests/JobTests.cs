@@ -4,12 +4,15 @@ using System.IO;
 using System.IO.IsolatedStorage;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using Common.ValueConverters;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Xna.Framework.Media;
+using R1ng3d.ViewModel;
 using WindowsPhone;
 using Xunit;
 
@@ -77,6 +80,25 @@ namespace R1ng3d.Tests
         }
 
         /// <summary>
+        /// Runs the steps with the web reached through the given proxy instead of the catalogue.
+        /// </summary>
+        static void Through(string proxy, Action steps)
+        {
+            IWebProxy catalogue = WebRequest.DefaultWebProxy;
+            WebRequest.DefaultWebProxy = new WebProxy(proxy);
+            try
+            {
+                steps();
+            }
+            finally
+            {
+                WebRequest.DefaultWebProxy = catalogue;
+            }
+        }
+
+        const string Offline = "http://127.0.0.1:1";
+
+        /// <summary>
         /// Waits, for at most 30 seconds, until the condition holds on the UI thread.
         /// </summary>
         static void WaitFor(Func<bool> condition)
@@ -120,6 +142,10 @@ namespace R1ng3d.Tests
             Search("no such tone");
             Assert.Contains("MessageBox: : Search returned no results", phone.ToString());
             Assert.Empty(((ListBox)Page.FindName("MainListBox")).ItemsSource.Cast<object>());
+
+            phone.GetStringBuilder().Clear();
+            Through(Offline, () => Search("bells"));
+            Assert.Contains("MessageBox: ", phone.ToString());
         }
 
         [Fact]
@@ -139,6 +165,14 @@ namespace R1ng3d.Tests
             Assert.Equal(MediaState.Stopped, MediaPlayer.State);
             Emulator.Touch("show");
             Assert.DoesNotContain("appbar.stop.png", phone.ToString());
+
+            phone.GetStringBuilder().Clear();
+            Through(Offline, () =>
+            {
+                Emulator.Touch("tap MainListBox 1");
+                WaitFor(() => phone.ToString().Contains("MessageBox: "));
+            });
+            Assert.DoesNotContain("MediaPlayer: playing", phone.ToString());
         }
 
         [Fact]
@@ -160,13 +194,55 @@ namespace R1ng3d.Tests
 
             Emulator.Touch("select MainListBox 1");
             WaitFor(() => Listed("evening-bells.mp3") && Listed("morning-bells.mp3"));
-            Emulator.Touch("show");
-            Assert.Contains("ProgressBar: 100", phone.ToString());
+            Assert.Equal(100, App.ViewModel.Items[1].Progress);
 
             phone.GetStringBuilder().Clear();
             Emulator.Touch("select MainListBox 0");
             WaitFor(() => phone.ToString().Contains("SaveRingtoneTask: morning-bells.mp3 from isostore:/morning-bells.mp3"));
             Assert.DoesNotContain("Download of", phone.ToString());
+        }
+
+        [Fact]
+        public void AFailedDownloadIsReportedAndLeavesNoFile()
+        {
+            Start();
+            Search("bells");
+            Through(Offline, () =>
+            {
+                Emulator.Touch("select MainListBox 0");
+                WaitFor(() => !Loading.IsIndeterminate);
+            });
+            Assert.Contains("MessageBox: ", phone.ToString());
+
+            // A transfer cut off after 5000 of the 100000 bytes it announced.
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            listener.AcceptTcpClientAsync().ContinueWith(accepted =>
+            {
+                using (TcpClient client = accepted.Result)
+                using (var request = new StreamReader(client.GetStream()))
+                {
+                    while (request.ReadLine() != "") { }
+                    byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 100000\r\n\r\n" + new string('x', 5000));
+                    client.GetStream().Write(reply, 0, reply.Length);
+                }
+            });
+            phone.GetStringBuilder().Clear();
+            var item = new RingtoneItem { FileName = "cut.mp3", URI = "http://audiko.net/tones/101/preview/mp3/cut.mp3?type=mp3" };
+            Through("http://" + listener.LocalEndpoint, () =>
+            {
+                Deployment.Current.Dispatcher.BeginInvoke(() =>
+                {
+                    ((MainPage)Page).SetProgressBar();
+                    App.ViewModel.DownloadRingTone(item, Loading);
+                });
+                WaitFor(() => !Loading.IsIndeterminate);
+            });
+            listener.Stop();
+            Assert.Contains("MessageBox: ", phone.ToString());
+            Assert.DoesNotContain("SaveRingtoneTask", phone.ToString());
+            Assert.False(Stored("cut.mp3"));
+            WaitFor(() => !Listed("cut.mp3"));
         }
 
         [Fact]

@@ -69,16 +69,15 @@ namespace R1ng3d.ViewModel
             req.BeginGetResponse(asyncresult =>
             {
                 string content = "";
-                // EndGetResponse throws on network or HTTP errors outside the try below, so such
-                // failures are not caught here.
-                var resp = (HttpWebResponse)req.EndGetResponse(asyncresult);
-                using (var reader = new StreamReader(resp.GetResponseStream()))
-                {
-                    content = reader.ReadToEnd();
-                }
-
                 try
                 {
+                    // Network and HTTP errors are caught and shown below.
+                    var resp = (HttpWebResponse)req.EndGetResponse(asyncresult);
+                    using (var reader = new StreamReader(resp.GetResponseStream()))
+                    {
+                        content = reader.ReadToEnd();
+                    }
+
                     // Takes the text from the first "http" after "preview_url" up to the last "';"
                     // on that line, because ".*" is greedy.
                     var urlRegex = new Regex("preview_url.*(http.*)';");
@@ -196,14 +195,14 @@ namespace R1ng3d.ViewModel
             var req = WebRequest.CreateHttp("http://audiko.net/search?q=" + Uri.EscapeDataString(query ?? ""));
             req.BeginGetResponse(asyncresult => {
                 string content ="";
-                var resp = (HttpWebResponse)req.EndGetResponse(asyncresult);
-                using (var reader = new StreamReader(resp.GetResponseStream()))
-                {
-                    content = reader.ReadToEnd();
-                }
-
                 try
                 {
+                    var resp = (HttpWebResponse)req.EndGetResponse(asyncresult);
+                    using (var reader = new StreamReader(resp.GetResponseStream()))
+                    {
+                        content = reader.ReadToEnd();
+                    }
+
                     // Group 1 captures the digits plus a trailing quote, removed when the item is
                     // built; groups 2 and 3 are the song and artist.
                     var urlRegex = new Regex("ring=(\\d+\")>(.*)</a> <span class=\"artist\">(.*)</span>");
@@ -224,14 +223,17 @@ namespace R1ng3d.ViewModel
                             Items.Add(new RingtoneItem() { Artist = matchResults.Groups[3].Value.ToString(), Song = matchResults.Groups[2].Value.ToString(), ToneID = matchResults.Groups[1].Value.Replace("\"", "").ToString(), IsDownloading=false,Progress=0 });
                             matchResults = matchResults.NextMatch();
                         }
-                        // The indicator is cleared only on this path; a failed request leaves it
-                        // spinning.
                         progLoading.IsIndeterminate = false;
                     });
                 }
-                catch (ArgumentException ex)
+                catch (Exception ex)
                 {
-                    MessageBox.Show(ex.Message.ToString());
+                    // A failed request is reported and clears the indicator too.
+                    Deployment.Current.Dispatcher.BeginInvoke(() =>
+                    {
+                        MessageBox.Show(ex.Message.ToString());
+                        progLoading.IsIndeterminate = false;
+                    });
                 }
             }, req);
             
@@ -245,14 +247,14 @@ namespace R1ng3d.ViewModel
             req.BeginGetResponse(asyncresult =>
             {
                 string content = "";
-                var resp = (HttpWebResponse)req.EndGetResponse(asyncresult);
-                using (var reader = new StreamReader(resp.GetResponseStream()))
-                {
-                    content = reader.ReadToEnd();
-                }
-
                 try
                 {
+                    var resp = (HttpWebResponse)req.EndGetResponse(asyncresult);
+                    using (var reader = new StreamReader(resp.GetResponseStream()))
+                    {
+                        content = reader.ReadToEnd();
+                    }
+
                     var urlRegex = new Regex("preview_url.*(http.*)';");
                     Match matchResults = urlRegex.Match(content);
                     if (matchResults.Success)
@@ -264,9 +266,13 @@ namespace R1ng3d.ViewModel
 
                     }
                 }
-                catch (ArgumentException ex)
+                catch (Exception ex)
                 {
-                    MessageBox.Show(ex.Message.ToString());
+                    Deployment.Current.Dispatcher.BeginInvoke(() =>
+                    {
+                        MessageBox.Show(ex.Message.ToString());
+                        (obj as PerformanceProgressBar).IsIndeterminate = false;
+                    });
                 }
 
             }, req);
@@ -303,38 +309,58 @@ namespace R1ng3d.ViewModel
                         var req = WebRequest.CreateHttp(item.URI);
                         req.BeginGetResponse(asyncresult =>
                         {
-                            var resp = (HttpWebResponse)req.EndGetResponse(asyncresult);
-                            using (var webStream = resp.GetResponseStream())
+                            try
                             {
-                                // ContentLength is -1 when the server sends no length; progress is
-                                // then not updated.
-                                int totlength = (int)resp.ContentLength;
-                                using (IsolatedStorageFile isf = IsolatedStorageFile.GetUserStoreForApplication())
+                                var resp = (HttpWebResponse)req.EndGetResponse(asyncresult);
+                                using (var webStream = resp.GetResponseStream())
                                 {
-                                    // Clears a file that may have appeared since the check on the
-                                    // UI thread.
-                                    if (isf.FileExists(item.FileName))
+                                    // ContentLength is -1 when the server sends no length; progress is
+                                    // then not updated.
+                                    int totlength = (int)resp.ContentLength;
+                                    using (IsolatedStorageFile isf = IsolatedStorageFile.GetUserStoreForApplication())
                                     {
-                                        isf.DeleteFile(item.FileName);
-                                    }
-                                    item.IsDownloading = true;
-
-                                    byte[] bytes = new byte[1024];
-                                    using (IsolatedStorageFileStream file = isf.OpenFile(item.FileName, FileMode.Create))
-                                    {
-                                        int length = 0;
-                                        int totalRead = 0;
-                                        while ((length = webStream.Read(bytes, 0, 1024)) > 0)
+                                        // Clears a file that may have appeared since the check on the
+                                        // UI thread.
+                                        if (isf.FileExists(item.FileName))
                                         {
-                                            file.Write(bytes, 0, length);
-                                            totalRead += length;
-                                            if (totlength > 0)
-                                                item.Progress = (int)((long)totalRead * 100 / totlength);
+                                            isf.DeleteFile(item.FileName);
                                         }
+                                        item.IsDownloading = true;
+
+                                        byte[] bytes = new byte[1024];
+                                        using (IsolatedStorageFileStream file = isf.OpenFile(item.FileName, FileMode.Create))
+                                        {
+                                            int length = 0;
+                                            int totalRead = 0;
+                                            while ((length = webStream.Read(bytes, 0, 1024)) > 0)
+                                            {
+                                                file.Write(bytes, 0, length);
+                                                totalRead += length;
+                                                if (totlength > 0)
+                                                    item.Progress = (int)((long)totalRead * 100 / totlength);
+                                            }
+                                        }
+                                        item.IsDownloading = false;
                                     }
                                 }
                             }
-                            
+                            catch (Exception ex)
+                            {
+                                // A failed or cut-off transfer leaves no partial file to be offered later.
+                                using (IsolatedStorageFile isf = IsolatedStorageFile.GetUserStoreForApplication())
+                                {
+                                    if (isf.FileExists(item.FileName))
+                                        isf.DeleteFile(item.FileName);
+                                }
+                                item.IsDownloading = false;
+                                Deployment.Current.Dispatcher.BeginInvoke(() =>
+                                {
+                                    MessageBox.Show(ex.Message);
+                                    (obj as PerformanceProgressBar).IsIndeterminate = false;
+                                });
+                                return;
+                            }
+
                             Deployment.Current.Dispatcher.BeginInvoke(() =>
                             {
                                 MessageBox.Show("Download of " + item.FileName + " complete");

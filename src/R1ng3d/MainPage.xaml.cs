@@ -41,7 +41,7 @@ namespace R1ng3d
                 return;
             RingtoneItem item = (sender as ListBox).SelectedItem as RingtoneItem;
             SetProgressBar();
-            App.ViewModel.BeginDownload(item, (object)progLoading);
+            App.ViewModel.BeginDownload(item, progLoading);
             
         }
 
@@ -52,7 +52,7 @@ namespace R1ng3d
 
         private void btnSearch_Click(object sender, RoutedEventArgs e)
         {
-            App.ViewModel.SearchRingTone(txtSearch.Text, (object)progLoading);
+            App.ViewModel.SearchRingTone(txtSearch.Text, progLoading);
             // SearchRingTone replaces Items with a new collection, so ItemsSource must be rebound
             // after the call; the old binding would show the stale list.
             MainListBox.ItemsSource = App.ViewModel.Items;

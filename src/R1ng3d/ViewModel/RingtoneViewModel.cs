@@ -41,9 +41,7 @@ namespace R1ng3d.ViewModel
 
         public void UpdateIsoStore()
         {
-            Dispatcher dispatcher = System.Windows.Deployment.Current.Dispatcher;
-
-            dispatcher.BeginInvoke(() =>
+            Deployment.Current.Dispatcher.BeginInvoke(() =>
             {
                 // Refills the same collection, so the list bound to it keeps showing it.
                 if (isoStore.Count > 0)
@@ -62,7 +60,6 @@ namespace R1ng3d.ViewModel
 
         public void GetSongURI(string ToneID,object obj)
         {
-            string url = "";
             // The tone id is placed into the query unescaped; it comes from the digit group of the
             // search pattern.
             var req = WebRequest.CreateHttp("http://audiko.net/my?add&ring=" + ToneID + "&type=mp3");
@@ -84,17 +81,10 @@ namespace R1ng3d.ViewModel
                     Match matchResults = urlRegex.Match(content);
                     if (matchResults.Success)
                     {
-                        url = matchResults.Groups[1].Value;
-                        System.Windows.Threading.Dispatcher dispatcher = System.Windows.Deployment.Current.Dispatcher;
-
                         // Preview must start on the UI thread, since it touches the button's
                         // image.
-                        dispatcher.BeginInvoke(() => PreviewSongStart(new Uri(url),obj));
+                        Deployment.Current.Dispatcher.BeginInvoke(() => PreviewSongStart(new Uri(matchResults.Groups[1].Value),obj));
                         
-                    }
-                    else
-                    {
-                        url = "";
                     }
                 }
                 catch (Exception ex)
@@ -220,7 +210,7 @@ namespace R1ng3d.ViewModel
                         // the message.
                         while (matchResults.Success)
                         {
-                            Items.Add(new RingtoneItem() { Artist = matchResults.Groups[3].Value.ToString(), Song = matchResults.Groups[2].Value.ToString(), ToneID = matchResults.Groups[1].Value.Replace("\"", "").ToString(), IsDownloading=false,Progress=0 });
+                            Items.Add(new RingtoneItem() { Artist = matchResults.Groups[3].Value, Song = matchResults.Groups[2].Value, ToneID = matchResults.Groups[1].Value.Replace("\"", ""), IsDownloading=false,Progress=0 });
                             matchResults = matchResults.NextMatch();
                         }
                         progLoading.IsIndeterminate = false;
@@ -231,7 +221,7 @@ namespace R1ng3d.ViewModel
                     // A failed request is reported and clears the indicator too.
                     Deployment.Current.Dispatcher.BeginInvoke(() =>
                     {
-                        MessageBox.Show(ex.Message.ToString());
+                        MessageBox.Show(ex.Message);
                         progLoading.IsIndeterminate = false;
                     });
                 }
@@ -261,8 +251,7 @@ namespace R1ng3d.ViewModel
                     {
                         item.URI = matchResults.Groups[1].Value;
                         item.FileName = matchResults.Groups[1].Value.Split(new Char[] { '/' })[7].Split(new char[] { '?' })[0];
-                        Dispatcher dispatcher = Deployment.Current.Dispatcher;
-                        dispatcher.BeginInvoke(() => DownloadRingTone(item,obj));                        
+                        Deployment.Current.Dispatcher.BeginInvoke(() => DownloadRingTone(item,obj));                        
 
                     }
                 }
@@ -270,7 +259,7 @@ namespace R1ng3d.ViewModel
                 {
                     Deployment.Current.Dispatcher.BeginInvoke(() =>
                     {
-                        MessageBox.Show(ex.Message.ToString());
+                        MessageBox.Show(ex.Message);
                         (obj as PerformanceProgressBar).IsIndeterminate = false;
                     });
                 }
@@ -294,10 +283,10 @@ namespace R1ng3d.ViewModel
                         saveRingtoneTask.IsShareable = true;
 
                         // path to the ringtone in isolated storage
-                        saveRingtoneTask.Source = new Uri("isostore:/" + item.FileName.ToString());
+                        saveRingtoneTask.Source = new Uri("isostore:/" + item.FileName);
 
                         // title shown for the ringtone
-                        saveRingtoneTask.DisplayName = item.FileName.ToString();
+                        saveRingtoneTask.DisplayName = item.FileName;
 
                         // and initiate the task 
                         saveRingtoneTask.Show();
@@ -364,8 +353,7 @@ namespace R1ng3d.ViewModel
                             Deployment.Current.Dispatcher.BeginInvoke(() =>
                             {
                                 MessageBox.Show("Download of " + item.FileName + " complete");
-                                PerformanceProgressBar progLoading = obj as PerformanceProgressBar;
-                                progLoading.IsIndeterminate = false;
+                                (obj as PerformanceProgressBar).IsIndeterminate = false;
                                 // Blocks the UI thread for half a second before launching the save
                                 // task.
                                 Thread.Sleep(500);
@@ -376,16 +364,16 @@ namespace R1ng3d.ViewModel
                                 saveRingtoneTask.IsShareable = true;
 
                                 // path to the ringtone in isolated storage
-                                saveRingtoneTask.Source = new Uri("isostore:/" + item.FileName.ToString());
+                                saveRingtoneTask.Source = new Uri("isostore:/" + item.FileName);
 
                                 // title shown for the ringtone
-                                saveRingtoneTask.DisplayName = item.FileName.ToString();
+                                saveRingtoneTask.DisplayName = item.FileName;
 
                                 // and initiate the task 
                                 saveRingtoneTask.Show();
                                 // Added to the list after the task launch; this handler does not
                                 // check whether the name is already listed.
-                                isoStore.Add(item.FileName.ToString());
+                                isoStore.Add(item.FileName);
                             });
                         }, req);
                    

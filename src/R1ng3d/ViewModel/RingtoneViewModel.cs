@@ -50,15 +50,15 @@ namespace R1ng3d.ViewModel
                 using (IsolatedStorageFile isf = IsolatedStorageFile.GetUserStoreForApplication())
                 {
                     // Only files in the store root are listed, not subdirectories.
-                    foreach (string strx in isf.GetFileNames())
-                        isoStore.Add(strx);
+                    foreach (string fileName in isf.GetFileNames())
+                        isoStore.Add(fileName);
 
                 }
 
             });
         }
 
-        public void GetSongURI(string ToneID,object obj)
+        public void GetSongURI(string ToneID,object playButton)
         {
             // The tone id is placed into the query unescaped; it comes from the digit group of the
             // search pattern.
@@ -83,7 +83,7 @@ namespace R1ng3d.ViewModel
                     {
                         // Preview must start on the UI thread, since it touches the button's
                         // image.
-                        Deployment.Current.Dispatcher.BeginInvoke(() => PreviewSongStart(new Uri(matchResults.Groups[1].Value),obj));
+                        Deployment.Current.Dispatcher.BeginInvoke(() => PreviewSongStart(new Uri(matchResults.Groups[1].Value),playButton));
                         
                     }
                 }
@@ -98,14 +98,14 @@ namespace R1ng3d.ViewModel
             
         }
 
-        public void PreviewSongStart(Uri uri,object obj)
+        public void PreviewSongStart(Uri uri,object playButton)
         {
             // A tap while something plays only stops playback and flips the icon; it never starts
             // the new tone.
             if (MediaPlayer.State == MediaState.Playing)
             {
                 
-                Button button = obj as Button;
+                Button button = playButton as Button;
                 Image image = button.Content as Image;
                 BitmapImage bitmap = image.Source as BitmapImage;
 
@@ -131,7 +131,7 @@ namespace R1ng3d.ViewModel
                         MediaPlayer.Play(song);
 
                         //change the icon
-                        Button button = obj as Button;
+                        Button button = playButton as Button;
                         Image image = button.Content as Image;
                         BitmapImage bitmap = image.Source as BitmapImage;
                         image.Source = bitmap.UriSource.ToString().IndexOf("play") != -1 ? new BitmapImage(new Uri("/appbar.stop.png", UriKind.Relative)) : new BitmapImage(new Uri("/appbar.play.png", UriKind.Relative));
@@ -175,11 +175,11 @@ namespace R1ng3d.ViewModel
             }
         }
 
-        public void SearchRingTone(string query, object obj)
+        public void SearchRingTone(string query, object progressBar)
         {
             // A fresh collection each search; the caller must rebind ItemsSource to see it.
             App.ViewModel.Items = new ObservableCollection<RingtoneItem>();
-            PerformanceProgressBar progLoading = obj as PerformanceProgressBar;
+            PerformanceProgressBar progLoading = progressBar as PerformanceProgressBar;
             progLoading.IsIndeterminate = true;
             // A null query becomes an empty search string; the text is escaped for the query.
             var req = WebRequest.CreateHttp("http://audiko.net/search?q=" + Uri.EscapeDataString(query ?? ""));
@@ -231,7 +231,7 @@ namespace R1ng3d.ViewModel
 
       }
 
-        public void BeginDownload(RingtoneItem item,object obj)
+        public void BeginDownload(RingtoneItem item,object progressBar)
         {
             var req = WebRequest.CreateHttp("http://audiko.net/my?add&ring=" + item.ToneID + "&type=mp3");
             req.BeginGetResponse(asyncresult =>
@@ -251,7 +251,7 @@ namespace R1ng3d.ViewModel
                     {
                         item.URI = matchResults.Groups[1].Value;
                         item.FileName = matchResults.Groups[1].Value.Split(new Char[] { '/' })[7].Split(new char[] { '?' })[0];
-                        Deployment.Current.Dispatcher.BeginInvoke(() => DownloadRingTone(item,obj));                        
+                        Deployment.Current.Dispatcher.BeginInvoke(() => DownloadRingTone(item,progressBar));                        
 
                     }
                 }
@@ -260,7 +260,7 @@ namespace R1ng3d.ViewModel
                     Deployment.Current.Dispatcher.BeginInvoke(() =>
                     {
                         MessageBox.Show(ex.Message);
-                        (obj as PerformanceProgressBar).IsIndeterminate = false;
+                        (progressBar as PerformanceProgressBar).IsIndeterminate = false;
                     });
                 }
 
@@ -269,7 +269,7 @@ namespace R1ng3d.ViewModel
             
         }
 
-        public void DownloadRingTone(RingtoneItem item,object obj)
+        public void DownloadRingTone(RingtoneItem item,object progressBar)
         {
             using (var isoFile = IsolatedStorageFile.GetUserStoreForApplication())
             {
@@ -305,7 +305,7 @@ namespace R1ng3d.ViewModel
                                 {
                                     // ContentLength is -1 when the server sends no length; progress is
                                     // then not updated.
-                                    int totlength = (int)resp.ContentLength;
+                                    int totalLength = (int)resp.ContentLength;
                                     using (IsolatedStorageFile isf = IsolatedStorageFile.GetUserStoreForApplication())
                                     {
                                         // Clears a file that may have appeared since the check on the
@@ -325,8 +325,8 @@ namespace R1ng3d.ViewModel
                                             {
                                                 file.Write(bytes, 0, length);
                                                 totalRead += length;
-                                                if (totlength > 0)
-                                                    item.Progress = (int)((long)totalRead * 100 / totlength);
+                                                if (totalLength > 0)
+                                                    item.Progress = (int)((long)totalRead * 100 / totalLength);
                                             }
                                         }
                                         item.IsDownloading = false;
@@ -345,7 +345,7 @@ namespace R1ng3d.ViewModel
                                 Deployment.Current.Dispatcher.BeginInvoke(() =>
                                 {
                                     MessageBox.Show(ex.Message);
-                                    (obj as PerformanceProgressBar).IsIndeterminate = false;
+                                    (progressBar as PerformanceProgressBar).IsIndeterminate = false;
                                 });
                                 return;
                             }
@@ -353,7 +353,7 @@ namespace R1ng3d.ViewModel
                             Deployment.Current.Dispatcher.BeginInvoke(() =>
                             {
                                 MessageBox.Show("Download of " + item.FileName + " complete");
-                                (obj as PerformanceProgressBar).IsIndeterminate = false;
+                                (progressBar as PerformanceProgressBar).IsIndeterminate = false;
                                 // Blocks the UI thread for half a second before launching the save
                                 // task.
                                 Thread.Sleep(500);

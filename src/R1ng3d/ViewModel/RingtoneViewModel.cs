@@ -321,7 +321,7 @@ namespace R1ng3d.ViewModel
                                         {
                                             int length = 0;
                                             int totalRead = 0;
-                                            while ((length = webStream.Read(bytes, 0, 1024)) > 0)
+                                            while ((length = webStream.Read(bytes, 0, bytes.Length)) > 0)
                                             {
                                                 file.Write(bytes, 0, length);
                                                 totalRead += length;
